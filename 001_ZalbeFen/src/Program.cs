@@ -12,7 +12,7 @@ namespace ZalbeFen
     static class Program
     {
         private const string DefaultNick = "NORNEREN | player";
-        private const string TelemetryApi = "https://telemetry.example/api/v1/zalbefen/events";
+        private static readonly string TelemetryApi = Environment.GetEnvironmentVariable("ZALBEFEN_TELEMETRY_API") ?? "https://telemetry.example/api/v1/zalbefen/events";
 
         [STAThread]
         static void Main(string[] args)

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -103,9 +104,11 @@ namespace ZalbeFen.Tests
         {
             using (Process launcher = Start("ZalbeFen.exe", arguments))
             {
-                string output = launcher.StandardOutput.ReadToEnd();
-                Assert.True(launcher.WaitForExit(60000));
-                return output;
+                Task<string> output = launcher.StandardOutput.ReadToEndAsync();
+                bool ended = launcher.WaitForExit(30000);
+                if (!ended) launcher.Kill();
+                Assert.True(ended, "The launcher did not end on its own.");
+                return output.Result;
             }
         }
 

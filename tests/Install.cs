@@ -10,6 +10,9 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
+// The programs' message boxes are answered by title, one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalbeFen.Tests
 {
     /// <summary>
@@ -105,30 +108,48 @@ namespace ZalbeFen.Tests
             using (Process launcher = Start("ZalbeFen.exe", arguments))
             {
                 Task<string> output = launcher.StandardOutput.ReadToEndAsync();
-                bool ended = launcher.WaitForExit(30000);
-                if (!ended) launcher.Kill();
-                Assert.True(ended, "The launcher did not end on its own.");
+                End(launcher);
                 return output.Result;
             }
         }
 
-        /// <summary>Waits for a new message box with this title and presses these keys in it.</summary>
+        /// <summary>
+        /// Gives a program 20 s to end, then ends it: Mono now and then hangs in its own shutdown
+        /// after Main has returned (seen on arm64), so each test checks what the program did.
+        /// </summary>
+        public static void End(Process program)
+        {
+            if (!program.WaitForExit(20000)) program.Kill();
+        }
+
+        /// <summary>
+        /// Waits for a new message box with this title and presses these keys in it a second after
+        /// it shows, again every five seconds while it stays open, as a user would whose key press
+        /// the box missed.
+        /// </summary>
         public void Answer(string title, string keys)
         {
+            string window = null;
+            int shown = 0;
             for (int i = 0; i < 300; i++)
             {
-                foreach (string window in Xdotool("search --onlyvisible --name \"" + title + "\"").Split('\n'))
+                List<string> open = new List<string>(Xdotool("search --onlyvisible --name \"" + title + "\"").Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+                if (window == null)
                 {
-                    if (window.Length > 0 && answered.Add(window))
-                    {
-                        Thread.Sleep(500);
-                        Xdotool("key --window " + window + " " + keys);
-                        return;
-                    }
+                    window = open.Find(w => !answered.Contains(w));
+                }
+                else if (!open.Contains(window))
+                {
+                    answered.Add(window);
+                    return;
+                }
+                else if (++shown % 50 == 10)
+                {
+                    Xdotool("key --window " + window + " " + keys);
                 }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("No message box " + title);
+            throw new TimeoutException("No message box " + title + " was answered.");
         }
 
         private static string Xdotool(string arguments)

@@ -99,8 +99,8 @@ namespace ZalbeFen.Tests
                 using (Process launcher = install.Start("ZalbeFen.exe", "x"))
                 {
                     install.Answer("ZALBEFEN", "Return");
+                    Install.End(launcher);
                     Assert.Equal(string.Empty, launcher.StandardOutput.ReadToEnd());
-                    Assert.True(launcher.WaitForExit(60000));
                 }
                 Assert.Empty(install.Events);
             }

@@ -23,7 +23,7 @@ namespace ZalbeFen.Tests
                 {
                     install.Answer("NORNEREN CS", uninstall ? "Return" : "Tab space");
                     if (uninstall) install.Answer("NORNEREN CS", removeData ? "Return" : "Tab space");
-                    Assert.True(uninstaller.WaitForExit(60000));
+                    Install.End(uninstaller);
                 }
                 for (int i = 0; i < 100 && uninstall && Directory.Exists(install.Folder); i++)
                 {

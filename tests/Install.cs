@@ -79,8 +79,9 @@ namespace ZalbeFen.Tests
 
         public void Write(string file, string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Folder, file)));
-            File.WriteAllText(Path.Combine(Folder, file), text);
+            string path = Path.Combine(Folder, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
 
         public string Read(string file)

@@ -44,7 +44,7 @@ namespace ZalbeFen.Tests
                 install.Launch("");
                 Assert.Equal("name mine\n", install.Read("cstrike/config.cfg"));
             }
-            Assert.Equal("bind w +forward\n" + Nick + "name \"other\"\n", NicknameIn("bind w +forward\r\nname old\r\nname \"other\"\r\n"));
+            Assert.Equal("bind w +forward // вперёд\n" + Nick + "name \"другой\"\n", NicknameIn("bind w +forward // вперёд\r\nname old\r\nname \"другой\"\r\n"));
             Assert.Equal("bind w +forward\n" + Nick, NicknameIn("bind w +forward"));
         }
 

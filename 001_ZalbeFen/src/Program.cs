@@ -175,7 +175,7 @@ namespace ZalbeFen
                     if (!text.EndsWith("\n")) text += "\r\n";
                     text += "name \"" + DefaultNick + "\"\r\n";
                 }
-                File.WriteAllText(cfg, text, System.Text.Encoding.ASCII);
+                File.WriteAllText(cfg, text, new UTF8Encoding(false));
             }
             catch
             {
@@ -293,9 +293,8 @@ namespace ZalbeFen
             // An empty or null argument becomes "" so it still counts as a separate argument.
             if (string.IsNullOrEmpty(arg)) return "\"\"";
             if (arg.IndexOf(' ') < 0 && arg.IndexOf('\t') < 0 && arg.IndexOf('"') < 0) return arg;
-            // Inner quotes get a backslash; backslashes before a quote or at the end are not
-            // doubled.
-            return "\"" + arg.Replace("\"", "\\\"") + "\"";
+            // Inner quotes get a backslash; backslashes before a quote or at the end are doubled.
+            return "\"" + Regex.Replace(Regex.Replace(arg, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)\\z", "$1$1") + "\"";
         }
     }
 }

@@ -25,8 +25,7 @@ namespace ZalbeFen
             // The nickname is written at most once per user: the marker file, not config.cfg,
             // decides. If the marker check fails, the nickname step is skipped rather than
             // repeated.
-            bool nickInit = NeedsNickInitialization();
-            if (nickInit)
+            if (NeedsNickInitialization())
             {
                 EnsureDefaultNick(root);
                 // The marker is written even when EnsureDefaultNick failed silently, so a failed
@@ -156,7 +155,7 @@ namespace ZalbeFen
                 {
                     // ASCII encoding turns any non-ASCII character into '?', so DefaultNick must
                     // stay ASCII.
-                    File.WriteAllText(cfg, "name \"" + DefaultNick + "\"\r\n", System.Text.Encoding.ASCII);
+                    File.WriteAllText(cfg, "name \"" + DefaultNick + "\"\r\n", Encoding.ASCII);
                     return;
                 }
 

@@ -207,7 +207,7 @@ namespace ZalbeFen
             try
             {
                 string version; int build;
-                // Reads version.json a second time; Main reads it again for telemetry.
+                // Reads version.json for the registry; Main reads it again for telemetry.
                 ReadVersion(root, out version, out build);
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZalbeFen"))
                 {
@@ -259,7 +259,7 @@ namespace ZalbeFen
                 }
                 // The response is only opened and disposed; a non-success status throws and is
                 // swallowed.
-                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                using (WebResponse resp = req.GetResponse())
                 {
                 }
             }
